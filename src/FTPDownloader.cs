@@ -1,0 +1,7 @@
+using UnityEngine;
+
+internal class FTPDownloader
+{
+	private long _bytesRead;
+	private long _TotalBytes;
+}
