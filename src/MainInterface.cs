@@ -1,17 +1,6 @@
 using UnityEngine;
 using System.Collections;
 
-public enum LAUNCHER_SECTION {
-	LOGIN,
-	LAUNCHER
-};
-
-public enum APP_SECTION {
-	CLIENT,
-	EDITOR,
-	TESTBUILDS
-};
-
 public class MainInterface : MonoBehaviour {
 	public LAUNCHER_SECTION Section;
 	public APP_SECTION AppSection;

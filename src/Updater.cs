@@ -9,19 +9,11 @@ using System.Security.Cryptography.X509Certificates;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Collections.Generic;
 using System.Threading;
+using Debug = UnityEngine.Debug;
 
 /// <summary>
 /// Downloads and installs full builds and patches for the client and the editor.
 /// </summary>
-
-enum UPDATER_STATE
-{
-    IDLE = 0,
-    INSTALLING,
-    DOWNLOAD_INSTALL,
-    DOWNLOAD_PATCH,
-    PATCHING,
-}
 
 class Updater : MonoBehaviour
 {
