@@ -126,11 +126,6 @@ namespace UnityEngine
             Record("Box", new GUIContent(text), null, null);
         }
 
-        public static void Box(Rect position, GUIContent content)
-        {
-            Record("Box", content, null, null);
-        }
-
         public static bool Button(Rect position, string text)
         {
             return DoButton(new GUIContent(text), null);

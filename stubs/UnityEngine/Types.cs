@@ -170,17 +170,7 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Backspace = 8,
-        Tab = 9,
         Return = 13,
-        Escape = 27,
-        Space = 32,
-        Delete = 127,
-        KeypadEnter = 271,
-        UpArrow = 273,
-        DownArrow = 274,
-        RightArrow = 275,
-        LeftArrow = 276,
     }
 
     // The lower-case names are the engine's old ones, which the launcher uses.
