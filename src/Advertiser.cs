@@ -33,6 +33,9 @@ public class Advertiser : MonoBehaviour
 			foreach (string TextPart in TextParts)
 			{
 				string[] adInfo = TextPart.Split(char.Parse("|"));
+				// An empty answer or a trailing '/' gives a part with no link and image.
+				if (adInfo.Length < 2)
+					continue;
 				Adverts.Add(new AdInfo(WWW.UnEscapeURL(adInfo[0]), adInfo[1]));
 			}
 		}

@@ -130,6 +130,7 @@ public class ConfigData : ISerializable
 		if (!RememberMe)
 		{
 			LastSavedLogin = new SerializedUserInfo();
+			ConfigMgr.Instance.Save();
 			return;
 		}
 		else

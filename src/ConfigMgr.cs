@@ -72,7 +72,15 @@ public class ConfigMgr : MonoBehaviour
 			FileStream file = File.Open(_filePath, FileMode.Open);
 			BinaryFormatter bf = new BinaryFormatter();
 			bf.Binder = new VersionDeserializationBinder();
-			_config = (ConfigData)bf.Deserialize(file);
+			try
+			{
+				_config = (ConfigData)bf.Deserialize(file);
+			}
+			catch (Exception error)
+			{
+				// An unreadable file keeps the defaults, as if there were none; the next save replaces it.
+				Debug.LogError("[ConfigMgr] Config File Not Readable :: " + error.Message);
+			}
 			file.Close();
 			file.Dispose();
 

@@ -42,9 +42,8 @@ public class News
 
         if (www.error == null)
         {
-            // An empty or trailing '/' yields an empty part, and int.Parse then throws, ending the
-            // coroutine before IsLoading is reset.
-            string[] TextParts = www.text.Split(char.Parse("/"));
+            // An empty answer or a trailing '/' yields no item.
+            string[] TextParts = www.text.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
 
             foreach (string nPart in TextParts)
             {

@@ -127,7 +127,7 @@ public class VersionInfo
             else if(InstalledVersionDate != NewVersionDate)
             {
                 // if we have a patch file, then update, but if not, install
-                if(PatchesFilePath != string.Empty)
+                if(!string.IsNullOrEmpty(PatchesFilePath))
                 {
                     NeedsInstall = false;
                     NeedsUpdate = true;
