@@ -75,13 +75,13 @@ public class MainInterface : MonoBehaviour {
 	void RefreshVersionCheck(string AppName) {
 		switch(AppName) {
 		case "client":
-            if (!_isClientMode)
+            if (AppSection != APP_SECTION.CLIENT)
                 ScrollScreenTo("client");
 
 			StartCoroutine(_updater.ClientInfo.Load());
 			break;
 		case "editor":
-            if(_isClientMode)
+            if(AppSection != APP_SECTION.EDITOR)
                 ScrollScreenTo("editor");
 
 			StartCoroutine(_updater.EditorInfo.Load());
@@ -205,11 +205,11 @@ public class MainInterface : MonoBehaviour {
 		}
 		
 		// Return on the username field moves to the password field; anywhere else it submits,
-		// which may start Login while one is already handling.
+		// unless a login is already being handled.
 		if(Event.current.type == EventType.keyDown && Event.current.keyCode == KeyCode.Return) {
 			if(GUI.GetNameOfFocusedControl() == "username") {
 				GUI.FocusControl("password");
-			} else {
+			} else if(!_userInfo.HandlingLogin) {
 				StartCoroutine(_userInfo.Login());
 			}
 		}	
@@ -352,8 +352,7 @@ public class MainInterface : MonoBehaviour {
 	}
 
     /// <summary>
-    /// This overload sets _isClientMode but not AppSection, so OnScrollComplete keeps the panels of
-    /// whatever section was last chosen through the enum overload.
+    /// Sets AppSection too, so OnScrollComplete shows the panel scrolled to.
     /// </summary>
     void ScrollScreenTo(string AppName)
     {
@@ -362,22 +361,24 @@ public class MainInterface : MonoBehaviour {
             case "client":
                 _showEditorContent = _showClientContent = _showTestBuildContent = true;
                 _isClientMode = true;
+                AppSection = APP_SECTION.CLIENT;
                 
-                iTween.ValueTo(gameObject, iTween.Hash("from", _launcherContentRect.x, "to", 0, "time", 1f, "easetype", "easeInOutExpo", "onupdate", "OnScroll", "oncomplete", "OnScrollComplete"));
+                iTween.ValueTo(gameObject, iTween.Hash("from", _launcherContentRect.x, "to", 0f, "time", 1f, "easetype", "easeInOutExpo", "onupdate", "OnScroll", "oncomplete", "OnScrollComplete"));
                 break;
             case "editor":
                 _showEditorContent = _showClientContent = _showTestBuildContent = true;
                 _isClientMode = false;
+                AppSection = APP_SECTION.EDITOR;
                 
-                iTween.ValueTo(gameObject, iTween.Hash("from", _launcherContentRect.x, "to", -Screen.width, "time", 1f, "easetype", "easeInOutExpo", "onupdate", "OnScroll", "oncomplete", "OnScrollComplete"));
+                iTween.ValueTo(gameObject, iTween.Hash("from", _launcherContentRect.x, "to", (float)-Screen.width, "time", 1f, "easetype", "easeInOutExpo", "onupdate", "OnScroll", "oncomplete", "OnScrollComplete"));
                 break;
         }
 	}
 	
 	/// <summary>
-	/// iTween hands the tweened value to this int parameter, so the strip x moves in whole pixels.
+	/// iTween hands the tweened float value to this parameter by message, so it takes a float.
 	/// </summary>
-	void OnScroll(int val) {
+	void OnScroll(float val) {
 		_launcherContentRect.x = val;
 	}
 	

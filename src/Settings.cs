@@ -355,9 +355,15 @@ public class Settings : MonoBehaviour {
 
         foreach(DirectoryInfo d in dir.GetDirectories())
         {
-            // Recursive delete; an IOException here escapes and leaves _clearingCache true,
-            // freezing the Tools window on its label.
-            d.Delete(true);
+            // A folder holding a file in use is left, so the rest is still cleared and the flag reset.
+            try
+            {
+                d.Delete(true);
+            }
+            catch (Exception error)
+            {
+                Debug.LogError("Error Clearing Cache Folder " + d.Name + " :: " + error.Message);
+            }
         }
 
         _clearingCache = false;
@@ -428,13 +434,12 @@ public class Settings : MonoBehaviour {
         else
         {
             Debug.Log("Error Report Sent.");
+            // Only a report the server took resets the form; after a failure it shows again as it was.
+            _errorReportTitle = string.Empty;
+            _errorReportText = _errorReportDefaultText;
+            _reportTypeIndex = 0;
+            _sentErrorReport = true;
         }
-        // Form state resets and the "sent" screen shows whether or not the upload succeeded;
-        // failures appear only in the log.
-        _errorReportTitle = string.Empty;
-        _errorReportText = _errorReportDefaultText;
-        _reportTypeIndex = 0;
         _sendingErrorReport = false;
-        _sentErrorReport = true;
     }
 }
