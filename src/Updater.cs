@@ -422,7 +422,7 @@ class Updater : MonoBehaviour
 
         // If temp file is greater than 0, add this as a range to make the server skip sending already downloaded files
         if (tempBytes > 0)
-            _httpRequest.AddRange((int)tempBytes);
+            _httpRequest.AddRange(tempBytes);
 
         HttpWebResponse _httpResponse = null;
 
@@ -436,17 +436,26 @@ class Updater : MonoBehaviour
         {
             UnityEngine.Debug.Log("Error Getting Request Response :: " + error.ToString());
             BytesToDownload = 0;
+
+            // Only a range past the end (416) means the file is already whole; any other failure
+            // installs nothing and leaves the updater idle.
+            HttpWebResponse _errorResponse = error is WebException ? ((WebException)error).Response as HttpWebResponse : null;
+            if (_errorResponse == null || _errorResponse.StatusCode != HttpStatusCode.RequestedRangeNotSatisfiable)
+                _state = UPDATER_STATE.IDLE;
         }
 
         // Store this in stats
         TotalFileBytes = tempBytes + BytesToDownload;
         BytesDownloaded = 0;
+        NumTransferRateChecks = 0;
         TotalBytesDownloaded = tempBytes;
 
         if (BytesToDownload == 0)
         {
             _fileStream.Close();
             _fileStream.Dispose();
+            if (_httpResponse != null)
+                _httpResponse.Close();
 
             // Begin Install
             if (_state == UPDATER_STATE.DOWNLOAD_INSTALL)
@@ -494,6 +503,9 @@ class Updater : MonoBehaviour
             catch
             {
                 UnityEngine.Debug.LogError("Error Downloading Install File.");
+                // Stop with nothing installed; the part already written is resumed next time.
+                _state = UPDATER_STATE.IDLE;
+                break;
             }
 
         }
@@ -506,6 +518,10 @@ class Updater : MonoBehaviour
 
         _stream.Close();
         _stream.Dispose();
+
+        // A connection closed early ends the reads short of the file: install nothing then either.
+        if (TotalBytesDownloaded < TotalFileBytes)
+            _state = UPDATER_STATE.IDLE;
 
         // Begin Install
         if (_state == UPDATER_STATE.DOWNLOAD_INSTALL)
@@ -595,6 +611,9 @@ class Updater : MonoBehaviour
                             catch
                             {
                                 UnityEngine.Debug.LogError("Error Extracting Zip Bytes.");
+                                // Stop without marking it complete, so the version date is not saved.
+                                _state = UPDATER_STATE.IDLE;
+                                return;
                             }
                         }
                         while (bytesRead > 0);
@@ -610,6 +629,7 @@ class Updater : MonoBehaviour
                         ProcessStartInfo _m_process_info = new ProcessStartInfo("chmod", "u=rwx '" + entryFileName.Replace("'", "'\\''") + "'");
                         _m_process.StartInfo = _m_process_info;
                         _m_process.Start();
+                        _m_process.Dispose();
                     }
                 }
             }
@@ -733,6 +753,9 @@ class Updater : MonoBehaviour
                             catch
                             {
                                 UnityEngine.Debug.LogError("Error Extracting Zip Bytes.");
+                                // Stop without marking it complete, so the version date is not saved.
+                                _state = UPDATER_STATE.IDLE;
+                                return;
                             }
                         }
                         while (bytesRead > 0);
@@ -748,6 +771,7 @@ class Updater : MonoBehaviour
                         ProcessStartInfo _m_process_info = new ProcessStartInfo("chmod", "u=rwx '" + entryFileName.Replace("'", "'\\''") + "'");
                         _m_process.StartInfo = _m_process_info;
                         _m_process.Start();
+                        _m_process.Dispose();
                     }
                 }
             }
