@@ -81,6 +81,11 @@ public sealed class Harness : IDisposable
         return _all;
     }
 
+    public void StopServer()
+    {
+        _server.Kill();
+    }
+
     public ConfigData Config()
     {
         using (FileStream _file = File.OpenRead(Path.Combine(Work, "cfg.bin")))

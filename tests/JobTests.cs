@@ -107,6 +107,10 @@ public class JobTests : IDisposable
         int _second = _output.IndexOf("OpenURL: http://www.launcher.example/ads/two");
         Assert.True(_first >= 0 && _second > _first, _output);
         Assert.True(_output.IndexOf("OpenURL: http://www.launcher.example/ads/one", _second) > _second, _output);
+
+        // No adverts listed is an empty answer, which loads none without an error.
+        File.WriteAllText(Path.Combine(_harness.Data, "ads.txt"), string.Empty);
+        Assert.DoesNotContain("ERROR", _harness.Launch(Harness.LogIn("alice")));
     }
 
     [Fact]
@@ -123,6 +127,14 @@ public class JobTests : IDisposable
         byte[] _zip = File.ReadAllBytes(Path.Combine(_harness.Data, "builds/client_mac_1.1.0.zip"));
         Directory.CreateDirectory(Work("download"));
         File.WriteAllBytes(Work("download/fullbuild.zip"), new ArraySegment<byte>(_zip, 0, _zip.Length / 2).ToArray());
+
+        // A build the server can't send installs nothing, and the part already downloaded stays.
+        string _build = Path.Combine(_harness.Data, "builds/client_mac_1.1.0.zip");
+        File.Move(_build, _build + ".away");
+        string _failed = Harness.Shows(_harness.Launch(Harness.LogIn("alice", "click Install Client 1.1.0", "wait 3", "show")))[0];
+        Assert.Contains("Button: Install Client 1.1.0", _failed);
+        Assert.Equal(_zip.Length / 2, new FileInfo(Work("download/fullbuild.zip")).Length);
+        File.Move(_build + ".away", _build);
 
         string _launcher = Harness.Shows(_harness.Launch(Harness.LogIn("alice", "click Install Client 1.1.0", "wait 3", "show")))[0];
         Assert.Contains(" 206 ", _harness.ServerLog.ToString());
@@ -209,15 +221,36 @@ public class JobTests : IDisposable
     [Fact]
     public void ToolsDialogRunsEachTool()
     {
+        // A report the server fails to take keeps the form as it was.
+        File.WriteAllText(Path.Combine(_harness.Data, "reports"), "not a folder");
+        string _unsent = Harness.Shows(_harness.Launch(Harness.LogIn("carol", "click Tools", "click Send Bug Report",
+            "type 0 Crash on start", "click Send Report", "wait 1.5", "show")))[0];
+        Assert.Contains("TextField: 0 = Crash on start", _unsent);
+        Assert.DoesNotContain("Bug Report Sent.", _unsent);
+        File.Delete(Path.Combine(_harness.Data, "reports"));
+
         Directory.CreateDirectory(Work("client/cache/maps"));
         File.WriteAllText(Work("client/cache/index.txt"), "kept");
+        // A file that can't be deleted (immutable, as root can't remove it either) keeps only its folder.
+        Directory.CreateDirectory(Work("client/cache/locked"));
+        File.WriteAllText(Work("client/cache/locked/in-use.dat"), "locked");
+        Chattr("+i");
         Directory.CreateDirectory(Work("editor"));
         File.WriteAllText(Work("editor/Player.log"), "editor log");
-        string _output = _harness.Launch(Harness.LogIn("carol", "click editor_btn", "wait 1.5", "click Install Editor 2.0.0", "wait 3",
-            "click Tools", "show", "click Client Screenshots Folder", "click Editor Screenshots Folder", "click Clear Client Cache",
-            "click System Information", "show", "click Close", "click Send Bug Report", "type 0 Crash on start", "click Editor",
-            "type 1 It crashed.", "click Send Report", "wait 1.5", "show", "click Ok",
-            "click Tools", "click Force Re-Install", "click Re-Install Editor", "wait 1.5", "show"));
+        string _output;
+        try
+        {
+            // Re-Install Editor starts from the client section and must switch to the editor's.
+            _output = _harness.Launch(Harness.LogIn("carol", "click editor_btn", "wait 1.5", "click Install Editor 2.0.0", "wait 3",
+                "click Tools", "show", "click Client Screenshots Folder", "click Editor Screenshots Folder", "click Clear Client Cache",
+                "click System Information", "show", "click Close", "click Send Bug Report", "type 0 Crash on start", "click Editor",
+                "type 1 It crashed.", "click Send Report", "wait 1.5", "show", "click Ok", "click client_btn", "wait 1.5",
+                "click Tools", "click Force Re-Install", "click Re-Install Editor", "wait 1.5", "show"));
+        }
+        finally
+        {
+            Chattr("-i");
+        }
         string[] _shows = Harness.Shows(_output);
         Assert.Contains("Window: Tools", _shows[0]);
         Assert.Contains("OpenURL: " + new Uri(Work("client/snapshots")).AbsoluteUri, _output);
@@ -235,5 +268,11 @@ public class JobTests : IDisposable
         Assert.Contains("It crashed.", File.ReadAllText(Path.Combine(_report, "body.txt")));
         using (ZipFile _package = new ZipFile(Path.Combine(_report, "report_package.zip")))
             Assert.NotNull(_package.GetEntry("editor/Player.log"));
+    }
+
+    private void Chattr(string flag)
+    {
+        using (System.Diagnostics.Process _chattr = System.Diagnostics.Process.Start("chattr", flag + " \"" + Work("client/cache/locked/in-use.dat") + "\""))
+            _chattr.WaitForExit();
     }
 }

@@ -144,10 +144,15 @@ public class RuleTests : IDisposable
         Assert.Equal("http://www.launcher.example/contest?year=2026&kind=level", _linked.LinkURL);
     }
 
-    [Fact]
-    public void NewsFromAnUnreachableServerIsAnEmptyList()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void NewsFromAnUnreachableServerOrNoneListedIsAnEmptyList(bool unreachable)
     {
-        Unreachable();
+        if (unreachable)
+            Unreachable();
+        else
+            File.WriteAllText(Path.Combine(_harness.Data, "editor_news.txt"), string.Empty);
         News _news = new News("editor");
         Run(_news.GetNews());
         Assert.True(_news.IsLoaded && !_news.IsLoading);
@@ -164,10 +169,12 @@ public class RuleTests : IDisposable
         Assert.Equal(string.Empty, _config.Username);
         Assert.False(_config.RememberMe);
 
+        // Forgetting the login is saved too; the saved users stay.
         ConfigMgr.Instance.Load();
         SerializedUserInfo _saved = Assert.Single(ConfigMgr.Instance.Config.SavedUsers);
         Assert.Equal("two", _saved.Password);
-        Assert.Equal("alice", ConfigMgr.Instance.Config.Username);
+        Assert.Equal(string.Empty, ConfigMgr.Instance.Config.Username);
+        Assert.False(ConfigMgr.Instance.Config.RememberMe);
 
         ConfigMgr.Instance.Config.RemoveSavedUser(new SerializedUserInfo("alice", "two"));
         ConfigMgr.Instance.Load();
@@ -221,6 +228,44 @@ public class RuleTests : IDisposable
         Assert.Contains("Skipping zip entry outside of install folder: ../escaped.txt", _output);
         Assert.True(File.Exists(Path.Combine(_harness.Work, "client/client")));
         Assert.False(File.Exists(Path.Combine(_harness.Work, "escaped.txt")));
+    }
+
+    [Fact]
+    public void InstallStopsAtABrokenZipEntry()
+    {
+        string _build = Path.Combine(_harness.Data, "builds/client_mac_1.1.0.zip");
+        using (ZipOutputStream _zip = new ZipOutputStream(File.Create(_build)))
+        {
+            _zip.PutNextEntry(new ZipEntry("game.dat"));
+            _zip.Write(new byte[4096], 0, 4096);
+        }
+        // A first deflate block of the reserved type 3 can't be read.
+        byte[] _bytes = File.ReadAllBytes(_build);
+        _bytes[30 + BitConverter.ToUInt16(_bytes, 26) + BitConverter.ToUInt16(_bytes, 28)] = 0xFF;
+        File.WriteAllBytes(_build, _bytes);
+
+        string _output = _harness.Launch(Harness.LogIn("alice", "click Install Client 1.1.0", "wait 3", "show"));
+        Assert.Contains("Error Extracting Zip Bytes.", _output);
+        Assert.Contains("Button: Install Client 1.1.0", Harness.Shows(_output)[0]);
+    }
+
+    [Fact]
+    public void DownloadCutShortInstallsNothing()
+    {
+        using (FileStream _big = File.Create(Path.Combine(_harness.Data, "builds/client_mac_1.1.0.zip")))
+            _big.SetLength(128L << 20);
+        string _download = Path.Combine(_harness.Work, "download/fullbuild.zip");
+        // The server goes away while the download is paused, once some of it has arrived.
+        Thread _cut = new Thread(() =>
+        {
+            while (!File.Exists(_download) || new FileInfo(_download).Length == 0)
+                Thread.Sleep(10);
+            _harness.StopServer();
+        });
+        _cut.Start();
+        _harness.Launch(Harness.LogIn("alice", "click Install Client 1.1.0", "click Pause Download", "wait 4", "click Resume Download", "wait 2"));
+        Assert.Equal("0", _harness.Config().ClientVersionDate);
+        Assert.InRange(new FileInfo(_download).Length, 1, (128L << 20) - 1);
     }
 
     [Fact]
