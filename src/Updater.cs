@@ -503,8 +503,8 @@ class Updater : MonoBehaviour
             catch
             {
                 UnityEngine.Debug.LogError("Error Downloading Install File.");
-                // Stop with nothing installed; the part already written is resumed next time.
-                _state = UPDATER_STATE.IDLE;
+                // Stop reading; the file is then short, so the check below installs nothing and the
+                // part already written is resumed next time.
                 break;
             }
 
