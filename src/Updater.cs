@@ -195,7 +195,7 @@ class Updater : MonoBehaviour
                 case UPDATER_STATE.DOWNLOAD_INSTALL:
                     {
                         if (TotalBytesDownloaded != 0 && TotalFileBytes != 0)        
-                            _retFloat = ((float)TotalBytesDownloaded / (float)TotalFileBytes);
+                            _retFloat = (float)TotalBytesDownloaded / TotalFileBytes;
                         else
                             _retFloat = 0;
 
@@ -209,7 +209,7 @@ class Updater : MonoBehaviour
                 case UPDATER_STATE.DOWNLOAD_PATCH:
                     {
                         if (TotalBytesDownloaded != 0 && TotalFileBytes != 0)
-                            _retFloat = ((float)TotalBytesDownloaded / (float)TotalFileBytes);
+                            _retFloat = (float)TotalBytesDownloaded / TotalFileBytes;
                         else
                             _retFloat = 0;
 
@@ -218,7 +218,7 @@ class Updater : MonoBehaviour
                 case UPDATER_STATE.PATCHING:
                     {
                         if(_filesToBePatched != 0 && _filesPatched != 0)
-                            _retFloat = ((float)_filesPatched / (float)_filesToBePatched);
+                            _retFloat = (float)_filesPatched / _filesToBePatched;
                         else
                             _retFloat = 0;
 
@@ -234,8 +234,7 @@ class Updater : MonoBehaviour
     {
         get
         {
-            float _progressAmount = Progress * 100;
-            return Mathf.RoundToInt(_progressAmount) + "%";
+            return Mathf.RoundToInt(Progress * 100) + "%";
         }
     }
 
@@ -309,7 +308,7 @@ class Updater : MonoBehaviour
 	{
 	    UpdatingTestBuild = TestBuild;
 
-        string _download_url = G_Data.ServerURL;
+        _downloadURL = G_Data.ServerURL;
 
         _activeType = type;
 
@@ -317,25 +316,21 @@ class Updater : MonoBehaviour
         if (_activeType == "client")
         {
             if(UpdatingTestBuild)
-                _download_url += _clientTBInfo.FullBuildFilePath;
+                _downloadURL += _clientTBInfo.FullBuildFilePath;
             else
-                _download_url += _clientInfo.FullBuildFilePath;
+                _downloadURL += _clientInfo.FullBuildFilePath;
         }
 
         // editor
         if (_activeType == "editor")
         {
             if(UpdatingTestBuild)
-                _download_url += _editorTBInfo.FullBuildFilePath;
+                _downloadURL += _editorTBInfo.FullBuildFilePath;
             else
-                _download_url +=  _editorInfo.FullBuildFilePath;
+                _downloadURL +=  _editorInfo.FullBuildFilePath;
         }
 		
-		string _download_path = Path.Combine(Environment.CurrentDirectory, "download" + Path.DirectorySeparatorChar + G_Data.FullBuildFile);
-		
-		// Set download URL
-		_downloadURL = _download_url;	
-		_downloadedFilePath = _download_path;
+		_downloadedFilePath = Path.Combine(Environment.CurrentDirectory, "download" + Path.DirectorySeparatorChar + G_Data.FullBuildFile);
 		
 		// Set Updater State
 		_state = UPDATER_STATE.DOWNLOAD_INSTALL;
@@ -351,26 +346,22 @@ class Updater : MonoBehaviour
     // type can be 'client' or 'editor'
     public void HandlePatch(string type)
     {
-        string _download_url = G_Data.ServerURL;
+        _downloadURL = G_Data.ServerURL;
 
         // client since client handles the rest of the clients
         _activeType = type;
 
         if (_activeType == "client")
         {
-            _download_url += _clientInfo.PatchesFilePath;
+            _downloadURL += _clientInfo.PatchesFilePath;
         }
         // editor
         else
         {
-            _download_url += _editorInfo.PatchesFilePath;
+            _downloadURL += _editorInfo.PatchesFilePath;
         }
 
-        string _download_path = Path.Combine(Environment.CurrentDirectory, "download" + Path.DirectorySeparatorChar + G_Data.PatchZipFile);
-
-        // Set download URL
-        _downloadURL = _download_url;
-        _downloadedFilePath = _download_path;
+        _downloadedFilePath = Path.Combine(Environment.CurrentDirectory, "download" + Path.DirectorySeparatorChar + G_Data.PatchZipFile);
 
         // Set Updater State
         _state = UPDATER_STATE.DOWNLOAD_PATCH;
@@ -385,7 +376,7 @@ class Updater : MonoBehaviour
 
     public IEnumerator SpeedCheck()
     {
-        if (!IsDownloadPaused == true)
+        if (!IsDownloadPaused)
         {
             NumTransferRateChecks++;
             if (BytesDownloaded > 0)
@@ -606,7 +597,7 @@ class Updater : MonoBehaviour
                                 streamWriter.Write(buffer, 0, bytesRead);
 
                                 _zipFileByteProgress += bytesRead;
-                                _extractProgress = (float)_zipFileByteProgress / (float)_zipFileTotalSize;
+                                _extractProgress = (float)_zipFileByteProgress / _zipFileTotalSize;
                             }
                             catch
                             {
@@ -625,11 +616,10 @@ class Updater : MonoBehaviour
                     // mark the file as executable if not windows
                     if (!GFunc.IsWindows)
                     {
-                        Process _m_process = new Process();
-                        ProcessStartInfo _m_process_info = new ProcessStartInfo("chmod", "u=rwx '" + entryFileName.Replace("'", "'\\''") + "'");
-                        _m_process.StartInfo = _m_process_info;
-                        _m_process.Start();
-                        _m_process.Dispose();
+                        Process _chmodProcess = new Process();
+                        _chmodProcess.StartInfo = new ProcessStartInfo("chmod", "u=rwx '" + entryFileName.Replace("'", "'\\''") + "'");
+                        _chmodProcess.Start();
+                        _chmodProcess.Dispose();
                     }
                 }
             }
@@ -748,7 +738,7 @@ class Updater : MonoBehaviour
                                 streamWriter.Write(buffer, 0, bytesRead);
 
                                 _zipFileByteProgress += bytesRead;
-                                _extractProgress = (float)_zipFileByteProgress / (float)_zipFileTotalSize;
+                                _extractProgress = (float)_zipFileByteProgress / _zipFileTotalSize;
                             }
                             catch
                             {
@@ -767,11 +757,10 @@ class Updater : MonoBehaviour
                     // mark the file as executable if not windows
                     if (!GFunc.IsWindows)
                     {
-                        Process _m_process = new Process();
-                        ProcessStartInfo _m_process_info = new ProcessStartInfo("chmod", "u=rwx '" + entryFileName.Replace("'", "'\\''") + "'");
-                        _m_process.StartInfo = _m_process_info;
-                        _m_process.Start();
-                        _m_process.Dispose();
+                        Process _chmodProcess = new Process();
+                        _chmodProcess.StartInfo = new ProcessStartInfo("chmod", "u=rwx '" + entryFileName.Replace("'", "'\\''") + "'");
+                        _chmodProcess.Start();
+                        _chmodProcess.Dispose();
                     }
                 }
             }
