@@ -34,7 +34,7 @@ public class AdInfo
 		}
 		else
 		{
-			Debug.Log("Error Loading Ad Image :: " + www.error.ToString());
+			Debug.Log("Error Loading Ad Image :: " + www.error);
 		}
 
 		IsLoading = false;

@@ -29,10 +29,10 @@ public class Advertiser : MonoBehaviour
 
 		if (www.error == null)
 		{
-			string[] TextParts = www.text.Split(char.Parse("/"));
+			string[] TextParts = www.text.Split('/');
 			foreach (string TextPart in TextParts)
 			{
-				string[] adInfo = TextPart.Split(char.Parse("|"));
+				string[] adInfo = TextPart.Split('|');
 				// An empty answer or a trailing '/' gives a part with no link and image.
 				if (adInfo.Length < 2)
 					continue;
@@ -41,7 +41,7 @@ public class Advertiser : MonoBehaviour
 		}
 		else
 		{
-			Debug.LogError("ERROR LOADING ADVERTS :: " + www.error.ToString());
+			Debug.LogError("ERROR LOADING ADVERTS :: " + www.error);
 		}
 
 		if (Adverts.Count > 0)

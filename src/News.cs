@@ -47,7 +47,7 @@ public class News
 
             foreach (string nPart in TextParts)
             {
-                string[] ItemInfo = nPart.Split(char.Parse("|"));
+                string[] ItemInfo = nPart.Split('|');
                 NewsItem nItem = new NewsItem();
                 // Fewer than four fields throws here too; only the link fields are optional.
                 nItem.ID = int.Parse(ItemInfo[0]);

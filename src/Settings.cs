@@ -425,7 +425,7 @@ public class Settings : MonoBehaviour {
 
         if (www.error != null)
         {
-            Debug.LogError("Error Submitting Error Report :: " + www.error.ToString());
+            Debug.LogError("Error Submitting Error Report :: " + www.error);
         }
         else if (www.text != "ok")
         {

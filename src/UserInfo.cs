@@ -62,7 +62,7 @@ public class UserInfo
         // Login failed
         else if(_myPOST.text.StartsWith("fail/"))
         {
-            string[] FailParts = _myPOST.text.Split( char.Parse("/") );
+            string[] FailParts = _myPOST.text.Split( '/' );
 
             switch(FailParts[1])
             {
@@ -81,18 +81,18 @@ public class UserInfo
         // Correct Username and Password
         else
         {
-            string[] UserInfo = _myPOST.text.Split( char.Parse("/") );
+            string[] UserParts = _myPOST.text.Split( '/' );
 
-            MemberID = UserInfo[0];
-            Username = WWW.UnEscapeURL(UserInfo[1]);
+            MemberID = UserParts[0];
+            Username = WWW.UnEscapeURL(UserParts[1]);
 
-            IsDenizen = UserInfo[2] == "1" ? false : true ;
+            IsDenizen = UserParts[2] != "1";
 
-            CreatorStateDate = UserInfo[3];
+            CreatorStateDate = UserParts[3];
             if(CreatorStateDate != "0")
                 IsCreator = true;
 
-            IsTester = UserInfo[4] == "1" ? true : false;
+            IsTester = UserParts[4] == "1";
 
             GUIObject.SendMessage("OnLoginComplete");
         }

@@ -9,14 +9,10 @@ public sealed class VersionDeserializationBinder : System.Runtime.Serialization.
     {
         if (!String.IsNullOrEmpty(assemblyName) && !String.IsNullOrEmpty(typeName))
         {
-            Type typeToDeserialize = null;
-
             assemblyName = Assembly.GetExecutingAssembly().FullName;
 
             // The following line of code returns the type.
-            typeToDeserialize = Type.GetType(String.Format("{0}, {1}", typeName, assemblyName));
-
-            return typeToDeserialize;
+            return Type.GetType(String.Format("{0}, {1}", typeName, assemblyName));
         }
 
         return null;

@@ -75,7 +75,7 @@ public class VersionInfo
         NoVersionFound = false;
 
         // Check whether or not a version directory is found
-        if(GFunc.IsValidateInstallation(Type, TestBuild) == true)
+        if(GFunc.IsValidateInstallation(Type, TestBuild))
             CurrentInstallFound = true;
         else
         {
@@ -100,7 +100,7 @@ public class VersionInfo
 
         if (_myPOST.error == null)
         {
-            string[] InfoParts = _myPOST.text.Split( char.Parse("/") );
+            string[] InfoParts = _myPOST.text.Split( '/' );
 
             if (InfoParts[0] == string.Empty)
             {
@@ -147,7 +147,7 @@ public class VersionInfo
         }
         else
         {
-            UnityEngine.Debug.LogError("Error Getting Version Info :: " + _myPOST.error.ToString());
+            UnityEngine.Debug.LogError("Error Getting Version Info :: " + _myPOST.error);
         }
         CheckingVersion = false;
 
