@@ -53,7 +53,7 @@ public class ConfigData : ISerializable
             ClientVersionDate = "0";
         }
 
-        // do the same thing as above for the Titan Bot version date value.
+        // do the same thing as above for the test build version date value.
         try
         {
             ClientTBVersionDate = (string)info.GetValue("ClientTBVersionDate", typeof(string));
@@ -72,7 +72,7 @@ public class ConfigData : ISerializable
             EditorVersionDate = "0";
         }
 
-        // do the same thing as above for the Titan Bot version date value.
+        // do the same thing as above for the test build version date value.
         try
         {
             EditorTBVersionDate = (string)info.GetValue("EditorTBVersionDate", typeof(string));

@@ -3,5 +3,5 @@ using UnityEngine;
 internal class FTPDownloader
 {
 	private long _bytesRead;
-	private long _TotalBytes;
+	private long _totalBytes;
 }

@@ -128,7 +128,7 @@ public class Settings : MonoBehaviour {
         }
     }
 
-    private void SettingsWindow(int WindowsID)
+    private void SettingsWindow(int WindowID)
     {
         // ClearClientCache runs synchronously, so this label only shows if the flag is left set.
         if (_clearingCache)
@@ -181,7 +181,7 @@ public class Settings : MonoBehaviour {
         }
     }
 
-    private void ReportWindow(int WindowsID)
+    private void ReportWindow(int WindowID)
     {
         if (_sendingErrorReport)
         {
